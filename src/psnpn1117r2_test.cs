@@ -14,11 +14,11 @@ namespace psnpn1117r2_test
     // of what it sees.
     internal static class psnpn1117r2_test
     {
-        const string psnpn1117r2_API1 = "https://mesh-api.example/API1/";
+        static readonly string psnpn1117r2_API1 = Environment.GetEnvironmentVariable("psnpn1117r2_API1") ?? "https://mesh-api.example/API1/";
         /// <summary>
         /// Passed to psnpn1117r2_open_statement, which requires 65 bytes starting with 0x04.
         /// </summary>
-        const string psnpn1117r2_server_key = "BN/VuTWK/9ELVBRLsUD0OJ5SodGEveLeoo17DgKqqg+FnxGH6HD4pdErsczR6GVAFvD3XLSRbO0oV2AG/ARnpRY=";
+        static readonly string psnpn1117r2_server_key = Environment.GetEnvironmentVariable("psnpn1117r2_server_key") ?? "BN/VuTWK/9ELVBRLsUD0OJ5SodGEveLeoo17DgKqqg+FnxGH6HD4pdErsczR6GVAFvD3XLSRbO0oV2AG/ARnpRY=";
         /// <summary>
         /// Type byte of the request frame, and the type byte the reply must carry.
         /// </summary>
