@@ -73,6 +73,7 @@ static void *run(void *arg)
         }
         if (poll(&p, 1, 20) < 1) continue;
         ssize_t n = recv(c->fd, data, sizeof data, 0);
+        s = c->stream; /* it may have been opened while this thread waited */
         /* A refusal from the peer's machine is ignored: the hello goes on until shutdown. */
         if (n < 1) continue;
         if (data[0] == 'A' && !c->connected)
