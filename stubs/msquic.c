@@ -104,6 +104,14 @@ static void *run(void *arg)
     return NULL;
 }
 
+static int start(conn_t *c)
+{
+    if (pthread_create(&c->thread, NULL, run, c) != 0) return FAILED;
+    pthread_detach(c->thread);
+    c->started = 1;
+    return 0;
+}
+
 static int SetParam(void *handle, uint32_t param, uint32_t length, const void *value)
 {
     conn_t *c = handle;
@@ -158,7 +166,7 @@ static void ConnectionShutdown(void *connection, uint32_t flags, uint64_t code)
     conn_t *c = connection;
     c->shutdown = 1;
     /* One that never started still gets its shutdown events from a thread of its own. */
-    if (!c->started && pthread_create(&c->thread, NULL, run, c) == 0) c->started = 1;
+    if (!c->started) start(c);
 }
 
 static int ConnectionStart(void *connection, void *configuration, uint16_t family, const char *server, uint16_t port)
@@ -173,14 +181,12 @@ static int ConnectionStart(void *connection, void *configuration, uint16_t famil
     if ((c->share && setsockopt(c->fd, SOL_SOCKET, SO_REUSEADDR, &one, sizeof one) != 0)
         || bind(c->fd, (struct sockaddr *)&c->local, sizeof c->local) != 0
         || connect(c->fd, (struct sockaddr *)&to, sizeof to) != 0
-        || pthread_create(&c->thread, NULL, run, c) != 0)
+        || start(c) != 0)
     {
         close(c->fd);
         c->fd = -1;
         return FAILED;
     }
-    pthread_detach(c->thread);
-    c->started = 1;
     return 0;
 }
 
