@@ -50,9 +50,10 @@ namespace psnpn1117r2_mesh
         {
             Dictionary<string, object> answer = null;
             var request = context.Request;
-            if (request.Url.AbsolutePath == "/API1/mesh/reach.php" && request.HttpMethod == "GET")
+            bool reach = request.Url.AbsolutePath == "/API1/mesh/reach.php";
+            if (reach && request.HttpMethod == "GET")
                 answer = new Dictionary<string, object> { { "stun", new[] { "127.0.0.1:" + StunPort1, "127.0.0.1:" + StunPort2 } } };
-            else if (request.Url.AbsolutePath == "/API1/mesh/reach.php" && request.HttpMethod == "POST")
+            else if (reach && request.HttpMethod == "POST")
             {
                 var form = HttpUtility.ParseQueryString(new StreamReader(request.InputStream).ReadToEnd());
                 if (form["address"] != null && form["port"] != null)
