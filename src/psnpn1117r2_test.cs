@@ -55,8 +55,8 @@ namespace psnpn1117r2_test
 
                     // Two different servers, because one server giving one answer proves nothing
                     // the server could not forge about itself.
-                    var first = psnpn1117r2_Ż_ù__Links_Across_the_Internet.Ask(client, stun[0]);
-                    var second = psnpn1117r2_Ż_ù__Links_Across_the_Internet.Ask(client, stun[1]);
+                    var first = psnpn1117r2_stun.Ask(client, stun[0]);
+                    var second = psnpn1117r2_stun.Ask(client, stun[1]);
                     if (first == null || second == null || !first.Equals(second)) throw new Exception();
                     public_ = first;
                 }

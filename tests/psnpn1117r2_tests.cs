@@ -108,7 +108,7 @@ namespace Tests
                         server.Send(reply, reply.Length, from);
                     }
                 });
-                var got = psnpn1117r2_Ż_ù__Links_Across_the_Internet.Ask(client, "127.0.0.1:" + ((IPEndPoint)server.Client.LocalEndPoint).Port);
+                var got = psnpn1117r2_stun.Ask(client, "127.0.0.1:" + ((IPEndPoint)server.Client.LocalEndPoint).Port);
                 Assert.True(responder.Wait(1000));
                 return got;
             }

@@ -9,7 +9,7 @@ namespace psnpn1117r2_test
     // STUN binding request over the given socket; returns the IPv4 endpoint the server saw,
     // or null. An XOR-MAPPED-ADDRESS is the source endpoint as the peer that replied saw it,
     // after translation.
-    internal static class psnpn1117r2_Ż_ù__Links_Across_the_Internet
+    internal static class psnpn1117r2_stun
     {
         public static IPEndPoint Ask(UdpClient udp, string hostPort)
         {
