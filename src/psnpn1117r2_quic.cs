@@ -135,7 +135,7 @@ namespace psnpn1117r2_test
                 // 3, with a zero address meaning any. Port 50000 (0xC350) gives 0xC3 and 0x50.
                 byte* local = stackalloc byte[28];
                 for (int i = 0; i < 28; i++) local[i] = 0;
-                ((ushort*)local)[0] = 2; // AF_INET
+                ((ushort*)local)[0] = AF_INET;
                 local[2] = (byte)(localPort >> 8);
                 local[3] = (byte)localPort;
                 Check(setParam(conn, QUIC_PARAM_CONN_LOCAL_ADDRESS, 28, local));
