@@ -22,7 +22,7 @@ namespace psnpn1117r2_test
         /// <summary>
         /// Type byte of the request frame, and the type byte the reply must carry.
         /// </summary>
-        const int psnpn1117r2_Table_Ż_1__reach = 15;
+        const int psnpn1117r2_reach_frame = 15;
 
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 
@@ -35,14 +35,14 @@ namespace psnpn1117r2_test
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var udp = Get("mesh/reach.php");
+                var servers = Get("mesh/reach.php");
                 // At least two servers are required, and only the first two are used.
-                var stun = ((object[])udp["stun"]).Cast<string>().ToList();
+                var stun = ((object[])servers["stun"]).Cast<string>().ToList();
                 if (stun.Count < 2) throw new Exception();
                 Line("stun", string.Join("  ", stun));
 
                 step = "public";
-                int port;
+                int localPort;
                 IPEndPoint public_;
                 using (var client = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
                 {
@@ -51,7 +51,7 @@ namespace psnpn1117r2_test
                     client.Client.ReceiveTimeout = 3000;
                     // The bound port is kept so the QUIC connection leaves from the same local
                     // port, and so from the mapping the STUN servers saw.
-                    port = ((IPEndPoint)client.Client.LocalEndPoint).Port;
+                    localPort = ((IPEndPoint)client.Client.LocalEndPoint).Port;
 
                     // Two different servers, because one server giving one answer proves nothing
                     // the server could not forge about itself.
@@ -77,7 +77,7 @@ namespace psnpn1117r2_test
                     rng.GetBytes(fresh);
                 var question = Encoding.UTF8.GetBytes(Json.Serialize(new Dictionary<string, object> { { "fresh", Convert.ToBase64String(fresh) } }));
 
-                var got = Parse(psnpn1117r2_quic.Ask(seen, port, psnpn1117r2_Table_Ż_1__reach, question));
+                var got = Parse(psnpn1117r2_quic.Ask(seen, localPort, psnpn1117r2_reach_frame, question));
                 var statement = psnpn1117r2_open_statement(got, "reach", Convert.FromBase64String(psnpn1117r2_server_key));
                 // Compared as Base64 text; 32 bytes always encode to 44 characters.
                 if (statement == null || (string)statement["fresh"] != Convert.ToBase64String(fresh)) throw new Exception();
